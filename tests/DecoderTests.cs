@@ -1,41 +1,33 @@
 using System.Collections.Generic;
 using System.Linq;
 using DecodeUtils;
-using DecodeUtils.Enums;
 using DecodeUtils.Events;
-using DecoderISO7816_3;
-using DecoderISO7816_4;
+using DecoderISO7816_4.Example;
 using Xunit;
 
 namespace DecoderISO7816_4.Tests
 {
 	public class DecoderTests
 	{
-		private static CEvent NewEvent(EDirection direction, C7816_3Type.E7816_3Type type, params byte[] bytes)
+		/// <summary>
+		/// Decodes trace lines as the analyzer does: decoder created, name and options set, Init(), Decode() of the last block
+		/// </summary>
+		private static List<CEvent> Decode(CDecoderOptions options, params string[] traceLines)
 		{
-			var evt = new CEvent { Direction = direction, EventType = new CEventType { EventType = C7816_3Type.Get7816_3TypeLabel(type) } };
-			evt.ValueNode = new CEventNode(evt.EventType.EventType);
-			evt.WriteData(0, bytes, bytes.Length);
-			for (var i = 0; i < bytes.Length; i++)
-			{
-				evt.ValueNode.AddChild(bytes[i].ToString("X2"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.VALUE), 1).FirstByteIndex = i;
-			}
-			return evt;
+			var decoder = new CDecoderISO7816_4 { DecoderName = "ISO 7816-4 C", DecoderOptions = options };
+			decoder.Init();
+			return decoder.Decode(TraceReader.ReadBlock(traceLines)).EventList.Cast<CEvent>().ToList();
 		}
 
 		[Fact]
 		public void SelectAnsweredNormally_GivesCommandAndResponseApdus()
 		{
-			var decoder = new CDecoderISO7816_4 { DecoderName = "ISO 7816-4 C" };
-			decoder.Init();
-			var block = new CEventBlock { NumberOfBlock = -1 };
-			block.EventList.Add(NewEvent(EDirection.READER_TO_CARD, C7816_3Type.E7816_3Type.SEND_BYTE, 0x00, 0xA4, 0x04, 0x00, 0x07));
-			block.EventList.Add(NewEvent(EDirection.READER_TO_CARD, C7816_3Type.E7816_3Type.RECEIVE_BYTE, 0xA0, 0x00, 0x00, 0x00, 0x03, 0x10, 0x10));
-			block.EventList.Add(NewEvent(EDirection.CARD_TO_READER, C7816_3Type.E7816_3Type.ACK_FRAME, 0x90, 0x00));
+			var events = Decode(null,
+				"reader SEND_BYTE 00 A4 04 00 07",
+				"reader RECEIVE_BYTE A0 00 00 00 03 10 10",
+				"card ACK_FRAME 90 00");
 
-			var events = decoder.Decode(block).EventList.Cast<CEvent>().ToList();
-
-			Assert.Equal(new List<string> { "Command APDU: Select File", "Response APDU (SW = 90 00)" }, events.Select(evt => evt.ValueNode.Value));
+			Assert.Equal(new[] { "Command APDU: Select File", "Response APDU (SW = 90 00)" }, events.Select(evt => evt.ValueNode.Value));
 		}
 	}
 }

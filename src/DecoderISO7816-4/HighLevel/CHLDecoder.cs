@@ -201,6 +201,7 @@ namespace DecoderISO7816_4.HighLevel
 		public override void Init()
 		{
 			base.InitBase();
+			FilterAndTrigger = new CFilterAndTrigger(DecoderOptions);
 		}
 
 		public virtual string DecodeContent(string contentType, List<byte> content)
