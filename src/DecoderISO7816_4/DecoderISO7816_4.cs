@@ -352,7 +352,7 @@ namespace DecoderISO7816_4
                 }
 
                 _eventsDecodedLst.Add(myEvent);
-
+                return;
             }
 
             if (DecoderOptions.ActivateTrigger)

@@ -150,6 +150,7 @@ namespace DecoderISO7816_4.HighLevel
 					_countAfterFrameTrigger = 0;
 				}
 				_eventsDecodedLst.Add(myEvent);
+				return;
 			}
 
 			if (DecoderOptions.ActivateTrigger && !_eventTriggerFound)
