@@ -19,6 +19,14 @@ namespace DecoderISO7816_4.Tests
 			return decoder.Decode(TraceReader.ReadBlock(traceLines)).EventList.Cast<CEvent>().ToList();
 		}
 
+		/// <summary>
+		/// The node's value and those of all the nodes under it, depth first
+		/// </summary>
+		internal static IEnumerable<string> Lines(CEventNode node)
+		{
+			return new[] { node.Value }.Concat(node.Nodes.SelectMany(Lines));
+		}
+
 		[Fact]
 		public void SelectAnsweredNormally_GivesCommandAndResponseApdus()
 		{
@@ -28,6 +36,19 @@ namespace DecoderISO7816_4.Tests
 				"card ACK_FRAME 90 00");
 
 			Assert.Equal(new[] { "Command APDU: Select File", "Response APDU (SW = 90 00)" }, events.Select(evt => evt.ValueNode.Value));
+		}
+
+		private const string CompactTlv = "Status information contained in COMPACT-TLV data object = 80|";
+
+		[Theory]
+		[InlineData("80 82 90 00", CompactTlv + "Status Information|Status Word = 90 00: Normal processing|No further qualification")]
+		[InlineData("80 42 80 10", CompactTlv + "Initial access data = 42 (Length = 2)|Transparent EF = 80 Command to perform is READ BINARY|16 bytes to read")]
+		public void PowerOn_HistoricalBytes_AreDecodedByCategoryAndCompactTlvTag(string historicalBytes, string expected)
+		{
+			var powerOn = Decode(null, "card POWER_ON 3B 00 " + string.Join(" ", historicalBytes.Split(' ').Select(b => "H:" + b))).Single();
+
+			var historicalBytesNode = powerOn.ValueNode.Nodes.Single(node => node.Value == "Historical Bytes");
+			Assert.Equal(expected, string.Join("|", historicalBytesNode.Nodes.SelectMany(Lines)));
 		}
 	}
 }

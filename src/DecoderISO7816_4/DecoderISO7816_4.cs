@@ -692,11 +692,9 @@ namespace DecoderISO7816_4
                 return indexByte;
             }
 
-            var currentByte = histoBytes[indexByte++];
-
             if (nbSi != 2)
             {
-                DecodeCardLifeStatus(currentByte, statusNode);
+                DecodeCardLifeStatus(histoBytes[indexByte++], statusNode);
             }
 
             if (nbSi > 1 && indexByte + 1 < histoBytes.Length)
@@ -1025,7 +1023,7 @@ namespace DecoderISO7816_4
                     currentByte = histoBytes[indexByte];
                 }
 
-                if ((currentByte & 0x80) == 1)
+                if ((currentByte & 0x80) == 0x80)
                 {
                     nodeBelow.AddChild(string.Format("{0} = {1:X2} {2}", "Transparent EF", currentByte, "Command to perform is READ BINARY"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                 }
