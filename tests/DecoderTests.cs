@@ -43,6 +43,9 @@ namespace DecoderISO7816_4.Tests
 		[Theory]
 		[InlineData("80 82 90 00", CompactTlv + "Status Information|Status Word = 90 00: Normal processing|No further qualification")]
 		[InlineData("80 42 80 10", CompactTlv + "Initial access data = 42 (Length = 2)|Transparent EF = 80 Command to perform is READ BINARY|16 bytes to read")]
+		[InlineData("80 71 F0 81 05", CompactTlv + "Card capabilities = 71|First software function table (selection methods) = F0|Selection by full and partialDF Name, by path, by file identifier|Status Information|Card life status = 05: Operation State (activated)")]
+		[InlineData("80 52 AB CD", CompactTlv + "Card issuer's data = 52|AB|CD")]
+		[InlineData("80 61 AB", CompactTlv + "Pre-issuing data = 61|AB")]
 		public void PowerOn_HistoricalBytes_AreDecodedByCategoryAndCompactTlvTag(string historicalBytes, string expected)
 		{
 			var powerOn = Decode(null, "card POWER_ON 3B 00 " + string.Join(" ", historicalBytes.Split(' ').Select(b => "H:" + b))).Single();

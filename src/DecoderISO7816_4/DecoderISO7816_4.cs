@@ -619,7 +619,7 @@ namespace DecoderISO7816_4
             var indexByte = 1;
 
             var currentByte = histoBytes[indexByte];
-            var countryOrIssuingCategory = (currentByte >> 4) & 3;
+            var countryOrIssuingCategory = (currentByte >> 4) & 0xF;
 
             switch (countryOrIssuingCategory)
             {
@@ -959,10 +959,9 @@ namespace DecoderISO7816_4
                 {
                     thirdSoftwareCapTableNode.AddChild("Maximum number of logical channels: " + nbLogicalChannel, 0);
                 }
-
-                indexByte++;
             }
 
+            indexByte++;
             return indexByte;
         }
 
