@@ -77,6 +77,9 @@ namespace DecoderISO7816_4
             _currentResponseDataBytes = 0;
             _dataNode = null;
             _currentSwError = false;
+            _eventTriggerFound = false;
+            _countAfterFrameTrigger = 0;
+            _bufferTrigger = null;
         }
 
         /// <summary>
