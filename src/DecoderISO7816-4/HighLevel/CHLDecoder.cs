@@ -217,9 +217,9 @@ namespace DecoderISO7816_4.HighLevel
 		public static string DecodeChar(byte[] encodedUri)
 		{
 			var decodedUri = new char[encodedUri.Length];
-			System.Text.Encoding.UTF8.GetDecoder()
+			var nbChars = System.Text.Encoding.UTF8.GetDecoder()
 				.GetChars(encodedUri, 0, encodedUri.Length, decodedUri, 0);
-			return new string(decodedUri);
+			return new string(decodedUri, 0, nbChars);
 		}
 	}
 }
