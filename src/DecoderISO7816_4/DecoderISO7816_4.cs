@@ -622,7 +622,7 @@ namespace DecoderISO7816_4
             var indexByte = 1;
 
             var currentByte = histoBytes[indexByte];
-            var countryOrIssuingCategory = (currentByte >> 4) & 0xF;
+            var countryOrIssuingCategory = currentByte >> 4;
 
             switch (countryOrIssuingCategory)
             {
