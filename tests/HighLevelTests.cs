@@ -130,6 +130,7 @@ namespace DecoderISO7816_4.Tests
 		[InlineData("70 06 5A 02 12 34 99 99", "Remaining bytes (2 bytes)")]
 		[InlineData("70 03 5A 05 12", "PAN (3 bytes) ")]
 		[InlineData("12 34", "Data (2 bytes) ")]
+		[InlineData("70 0A 5F 20 02 41 4E 5F 20 02 42 4F", "Holder name (5 bytes) : AN")]
 		public void ResponseData_IsDecodedIntoTheObjectsItMatches(string responseData, string expected)
 		{
 			var response = Decode(new CardDecoder(), "card RECEIVE_BYTE " + responseData, "card ACK_FRAME 90 00").Single();

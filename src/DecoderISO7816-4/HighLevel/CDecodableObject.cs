@@ -116,7 +116,7 @@ namespace DecoderISO7816_4.HighLevel
 					if (possibleDecodableObject.IsMatching(significativeData))
 					{
 						possibleDecodableObject.DecodeAll(significativeData);
-						DecodedObjects.Add(possibleDecodableObject);
+						DecodedObjects.Add(possibleDecodableObject.Clone());
 						significativeData = possibleDecodableObject.UndecodedObject;
 						lastUndecodedObject = significativeData;
 						possibleDecodableObject.UndecodedObject = null;

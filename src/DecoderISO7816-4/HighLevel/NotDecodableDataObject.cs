@@ -17,7 +17,7 @@ namespace DecoderISO7816_4.HighLevel
 			if (Value == null || Value.Count == 0)
 				return;
 
-			var strData = string.Format("Data ({0} byte{1}){2}{3}", Value.Count, Value.Count > 1 ? "s" : "", Value.Count > 1 ? ": " : "", ValueString);
+			var strData = string.Format("Data ({0} byte{1}){2}{3}", Value.Count, Value.Count > 1 ? "s" : "", Value.Count > 1 || ValueString != null ? ": " : "", ValueString);
 			var subNode = evtNode.AddChild(strData);
 
 			foreach (var data in Value)
