@@ -223,7 +223,7 @@ namespace DecoderISO7816_4.Tests
 		[InlineData("80 31 C0", CompactTlv + "Card service data = 31 C0|Application selection by full and partial DF name|DOs available in  by the READ RECORD(S) command (record structure)|Card with Master File")]
 		[InlineData("80 73 D6 21 C0", CompactTlv + "Card capabilities = 73|First software function table (selection methods) = D6|Selection by full and partialDF Name, by file identifier|Short EF identifier Supported|Record Identifier Supported"
 			+ "|Second software function table (data coding byte) = 21|Behaviour of write functions:Proprietary|Data unit size = 2 quartets|Value 'FF' for the first byte of BER-TLV tag fields: Invalid (used for padding, default value)"
-			+ "|Third software function table (command chaining, length fields and logical channels) = C0|Command chaining|Extended Lc and Le fields|No logical channel|Maximum number of logical channels: 0")]
+			+ "|Third software function table (command chaining, length fields and logical channels) = C0|Command chaining|Extended Lc and Le fields|No logical channel|Maximum number of logical channels: 1")]
 		[InlineData("00 12 34 05 90 00", "Status information shall be present at the end of the historical bytes (not in TLV) = 00|12|34|Status Information|Card life status = 05: Operation State (activated)|Status Word = 90 00: Normal processing|No further qualification")]
 		[InlineData("81 01 02", "Reserved for future use = 81|01|02")]
 		[InlineData("C5 01", "Proprietary values = C5|01")]

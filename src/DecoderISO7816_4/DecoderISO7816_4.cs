@@ -380,7 +380,10 @@ namespace DecoderISO7816_4
                         //adding the current date of the first element of the queue
                         FilterAndTrigger.CurrentDateEvent = _bufferTrigger.Peek().EventDate;
                     }
-                    FilterAndTrigger.CurrentDateEvent = myEvent.EventDate;
+                    else
+                    {
+                        FilterAndTrigger.CurrentDateEvent = myEvent.EventDate;
+                    }
                 }
             }
         }
@@ -629,12 +632,12 @@ namespace DecoderISO7816_4
                 case 1:
                     categoryNode.AddChild(string.Format("{0} = {1:X2}", "Country code and national data", currentByte),
                                           new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
-                    indexByte++;
+                    indexByte += 1 + (currentByte & 0xF);
                     break;
                 case 2:
                     categoryNode.AddChild(string.Format("{0} = {1:X2}", "Issuer identification number", currentByte),
                                           new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
-                    indexByte++;
+                    indexByte += 1 + (currentByte & 0xF);
                     break;
             }
 
@@ -953,14 +956,14 @@ namespace DecoderISO7816_4
 
 
                 //Maximum number of logical channels
-                var nbLogicalChannel = currentByte & 0x8;
-                if (nbLogicalChannel == 0x8)
+                var nbLogicalChannel = currentByte & 0x7;
+                if (nbLogicalChannel == 0x7)
                 {
                     thirdSoftwareCapTableNode.AddChild("Maximum number of logical channels: 8 or more", 0);
                 }
                 else
                 {
-                    thirdSoftwareCapTableNode.AddChild("Maximum number of logical channels: " + nbLogicalChannel, 0);
+                    thirdSoftwareCapTableNode.AddChild("Maximum number of logical channels: " + (nbLogicalChannel + 1), 0);
                 }
             }
 
@@ -1047,7 +1050,7 @@ namespace DecoderISO7816_4
             {
                 categoryNode.AddChild(string.Format("{0} = {1:X2} {2}", "Initial access data", currentByte, "(Length = 5)"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
-                indexByte++;
+                indexByte += 6;
             }
 
             return indexByte;
@@ -1177,7 +1180,7 @@ namespace DecoderISO7816_4
                 {
                     apduNode.AddChild((classByte & 0x20) == 0 ? "No secure messaging or no indication" : "Secure messaging, command header not processed", new CNode7816Type(CNode7816Type.EEventNodeType7816.CLA_FIELD), 0);
 
-                    var logChannelNb = Convert.ToInt32(classByte >> 4);
+                    var logChannelNb = Convert.ToInt32(4 + (classByte & 0xF));
                     apduNode.AddChild(@"Logical channel number: " + logChannelNb, new CNode7816Type(CNode7816Type.EEventNodeType7816.CLA_FIELD), 0);
                 }
 
@@ -2381,7 +2384,7 @@ namespace DecoderISO7816_4
                 case 0xC0:
                 case 0xC2:
                 case 0xC3: //any other values fot P1 and P2 describe here than just below ("0")
-                    if (p1 != 0 && p2 != 0)
+                    if (p1 != 0 || p2 != 0)
                     {
                         p1Value = "RFU";
                         p1Node.AddChild(p1Value, 0);

@@ -167,8 +167,8 @@ namespace DecoderISO7816_4.HighLevel
 
 					FilterAndTrigger.CurrentDateEvent = _bufferTrigger.Peek().EventDate;
 				}
-
-				FilterAndTrigger.CurrentDateEvent = myEvent.EventDate;
+				else
+					FilterAndTrigger.CurrentDateEvent = myEvent.EventDate;
 			}
 		}
 		private CEvent GetEventTrace(CEvent initialEvt)
