@@ -119,7 +119,7 @@ namespace DecoderISO7816_4
                     };
 
                     //Add Bytes node
-                    _bytesNode = decodedEvent.ValueNode.AddChild("Bytes", 0);
+                    _bytesNode = decodedEvent.ValueNode.AddChild(StringConstants.BytesNodeName, 0);
                     for (var i = 0; i < eventInList.NBBytes; i++)
                     {
                         _bytesNode.AddChild(eventInList.ValueBytes[i].ToString("X2"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.VALUE), 0);
@@ -133,7 +133,7 @@ namespace DecoderISO7816_4
                         {
                             if (histNode.Nodes != null && histNode.Nodes.Count > 0)
                             {
-                                var valueFormat = decodedEvent.ValueNode.AddChild("Historical Bytes", 0);
+                                var valueFormat = decodedEvent.ValueNode.AddChild(StringConstants.HistoricalBytesNodeName, 0);
                                 var histValue = new byte[histNode.NBBytes];
                                 for (int i = histNode.FirstByteIndex, j = 0; i < histNode.NBBytes + histNode.FirstByteIndex; i++, j++)
                                 {
@@ -144,11 +144,11 @@ namespace DecoderISO7816_4
                                 switch (format)
                                 {
                                     case 0x80:
-                                        var nodeValue = valueFormat.AddChild(string.Format("{0} = {1:X2}", "Status information contained in COMPACT-TLV data object", format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                                        var nodeValue = valueFormat.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CategoryIndicator80, format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                                         DecodeCompactTlv(histValue, nodeValue);
                                         break;
                                     case 0x00:
-                                        nodeValue = valueFormat.AddChild(string.Format("{0} = {1:X2}", "Status information shall be present at the end of the historical bytes (not in TLV)", format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                                        nodeValue = valueFormat.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CategoryIndicator00, format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                                         var index = 1;
                                         for (; index < histValue.Length - 3; index++)
                                         {
@@ -163,7 +163,7 @@ namespace DecoderISO7816_4
                                         if (format >= 0x81 &&
                                             format <= 0x8F)
                                         {
-                                            nodeValue = valueFormat.AddChild(string.Format("{0} = {1:X2}", "Reserved for future use", format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                                            nodeValue = valueFormat.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CategoryIndicatorRfu, format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                                             for (var i = 1; i < histValue.Length; i++)
                                             {
                                                 nodeValue.AddChild(string.Format("{0:X2}", histValue[i]), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.VALUE), 1);
@@ -171,7 +171,7 @@ namespace DecoderISO7816_4
                                         }
                                         else
                                         {
-                                            nodeValue = valueFormat.AddChild(string.Format("{0} = {1:X2}", "Proprietary values", format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                                            nodeValue = valueFormat.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CategoryIndicatorProp, format), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                                             for (var i = 1; i < histValue.Length; i++)
                                             {
                                                 nodeValue.AddChild(string.Format("{0:X2}", histValue[i]), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.VALUE), 1);
@@ -399,13 +399,13 @@ namespace DecoderISO7816_4
                 return;
             }
 
-            var thisText = new StringBuilder("Data");
+            var thisText = new StringBuilder(StringConstants.DataNode);
             var currentIndex = _currentApduEvent.NBBytes; //current apdu index before the given application event
             _currentApduEvent.WriteData(currentIndex, eventInList.ValueBytes, eventInList.NBBytes);
 
             if (eventInList.Status != EErrorCode.NO_ERROR)
             {
-                thisText.Append(@" - Error: ");
+                thisText.Append(StringConstants.DataError);
                 thisText.Append(CErrorLabel.GetErrorName(eventInList.Status));
                 _currentApduEvent.Status = eventInList.Status;
             }
@@ -566,11 +566,11 @@ namespace DecoderISO7816_4
                 if (_dataNode == null)
                 {
                     //String Builder to append with Data node type
-                    var thisText = new StringBuilder("Data");
+                    var thisText = new StringBuilder(StringConstants.DataNode);
 
                     if (eventInList.Status != EErrorCode.NO_ERROR)
                     {
-                        thisText.Append(@" - Error: ");
+                        thisText.Append(StringConstants.DataError);
                         thisText.Append(CErrorLabel.GetErrorName(eventInList.Status));
                     }
 
@@ -630,12 +630,12 @@ namespace DecoderISO7816_4
             switch (countryOrIssuingCategory)
             {
                 case 1:
-                    categoryNode.AddChild(string.Format("{0} = {1:X2}", "Country code and national data", currentByte),
+                    categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.TlvCountryCode, currentByte),
                                           new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                     indexByte += 1 + (currentByte & 0xF);
                     break;
                 case 2:
-                    categoryNode.AddChild(string.Format("{0} = {1:X2}", "Issuer identification number", currentByte),
+                    categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.TlvIssuerNb, currentByte),
                                           new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                     indexByte += 1 + (currentByte & 0xF);
                     break;
@@ -678,7 +678,7 @@ namespace DecoderISO7816_4
                                         indexByte = DecodeStatusInformation((currentByte & 3), histoBytes, indexByte, categoryNode);
                                         break;
                                     default:
-                                        categoryNode.AddChild(string.Format("{0} = {1:X2}", "Proprietary tag", currentByte),
+                                        categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.TlvPropTag, currentByte),
                                                               new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
                                         indexByte++;
                                         break;
@@ -692,7 +692,7 @@ namespace DecoderISO7816_4
 
         private int DecodeStatusInformation(int nbSi, byte[] histoBytes, int indexByte, CEventNode categoryNode)
         {
-            var statusNode = categoryNode.AddChild("Status Information", new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
+            var statusNode = categoryNode.AddChild(StringConstants.StatusInfo, new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
             if (indexByte >= histoBytes.Length)
             {
                 return indexByte;
@@ -719,36 +719,36 @@ namespace DecoderISO7816_4
             string valueStatus;
             if ((currentByte & 0xFF) == 0)
             {
-                valueStatus = "No card life status";
+                valueStatus = StringConstants.LifeStatusNone;
             } else if ((currentByte & 0xC) == 0xC)
             {
-                valueStatus = "Termination State";
+                valueStatus = StringConstants.LifeStatusTerminationState;
             } else if ((currentByte & 0x5) == 0x4)
             {
-                valueStatus = "Operation State (deactivated)";
+                valueStatus = StringConstants.LifeStatusDeactivatedState;
             } else if ((currentByte & 0x5) == 0x5)
             {
-                valueStatus = "Operation State (activated)";
+                valueStatus = StringConstants.LifeStatusActivatedState;
             } else if ((currentByte & 0x3) == 0x3)
             {
-                valueStatus = "Initialisation state";
+                valueStatus = StringConstants.LifeStatusInitState;
             } else if ((currentByte & 0x1) == 0x1)
             {
-                valueStatus = "Creation state";
+                valueStatus = StringConstants.LifeStatusCreationState;
             } else if ((currentByte & 0xF0) != 0)
             {
-                valueStatus = "Proprietary";
+                valueStatus = StringConstants.Proprietary;
             } else
             {
-                valueStatus = "Other";
+                valueStatus = StringConstants.LifeStatusOther;
             }
 
-            statusNode.AddChild(string.Format("{0} = {1:X2}: {2}", "Card life status", currentByte, valueStatus), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+            statusNode.AddChild(string.Format(StringConstants.ValueByteExplainationColonFormat, StringConstants.LifeStatusNode, currentByte, valueStatus), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
         }
 
         private int DecodeCardCapabilities(byte currentByte, byte[] histoBytes, int indexByte, CEventNode categoryNode)
         {
-            var capabilityNode = categoryNode.AddChild(string.Format("{0} = {1:X2}", "Card capabilities", currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+            var capabilityNode = categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CardCapabilitiesNode, currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
             var secondTable = false;
             var thirdTable = false;
@@ -767,17 +767,17 @@ namespace DecoderISO7816_4
             {
                 currentByte = histoBytes[indexByte];
             }
-            var firstSoftwareCapTableNode = capabilityNode.AddChild(string.Format("{0} = {1:X2}", "First software function table (selection methods)", currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+            var firstSoftwareCapTableNode = capabilityNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CardCapabilitiesFirstSoftTable, currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
             //Manage the 5 first bits of the byte : Selection methods
             if (currentByte >> 3 > 0)
             {
-                var selMethodValue = new StringBuilder("Selection by ");
+                var selMethodValue = new StringBuilder(StringConstants.CardCapabilitiesFirstSoftSelection);
 
                 var nbCase = 0;
                 if ((currentByte & 0x80) == 0x80)
                 {
-                    selMethodValue.Append("full ");
+                    selMethodValue.Append(StringConstants.CardCapabilitiesFirstSoftFull);
                     nbCase++;
                 }
 
@@ -785,26 +785,26 @@ namespace DecoderISO7816_4
                 {
                     if (nbCase > 0)
                     {
-                        selMethodValue.Append("and ");
+                        selMethodValue.Append(StringConstants.CardCapabilitiesFirstSoftAnd);
                     }
 
-                    selMethodValue.Append("partial");
+                    selMethodValue.Append(StringConstants.CardCapabilitiesFirstSoftPartial);
                     nbCase++;
                 }
 
                 if (nbCase > 0)
                 {
-                    selMethodValue.Append("DF Name");
+                    selMethodValue.Append(StringConstants.CardCapabilitiesFirstSoftDfName);
                 }
 
                 if ((currentByte & 0x20) == 0x20)
                 {
                     if (nbCase > 0)
                     {
-                        selMethodValue.Append(@", ");
+                        selMethodValue.Append(StringConstants.CommaAndSpace);
                     }
 
-                    selMethodValue.Append("by path");
+                    selMethodValue.Append(StringConstants.CardCapabilitiesFirstSoftByPath);
                     nbCase++;
                 }
 
@@ -812,20 +812,20 @@ namespace DecoderISO7816_4
                 {
                     if (nbCase > 0)
                     {
-                        selMethodValue.Append(@", ");
+                        selMethodValue.Append(StringConstants.CommaAndSpace);
                     }
 
-                    selMethodValue.Append("by file identifier");
+                    selMethodValue.Append(StringConstants.CardCapabilitiesFirstSoftByFileId);
                     nbCase++;
                 }
                 if ((currentByte & 0x8) == 0x8)
                 {
                     if (nbCase > 0)
                     {
-                        selMethodValue.Append(@", ");
+                        selMethodValue.Append(StringConstants.CommaAndSpace);
                     }
 
-                    selMethodValue.Append("Implicit DF Selection");
+                    selMethodValue.Append(StringConstants.CardCapabilitiesFirstSoftImplicitSelection);
                 }
                 firstSoftwareCapTableNode.AddChild(selMethodValue.ToString(), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
             }
@@ -833,19 +833,19 @@ namespace DecoderISO7816_4
             //bit 3 : Short File Ids are supported
             if ((currentByte & 0x4) == 0x4)
             {
-                firstSoftwareCapTableNode.AddChild("Short EF identifier Supported", new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
+                firstSoftwareCapTableNode.AddChild(StringConstants.ShortEfSupportedNode, new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
             }
 
             //bit 2 : Record Identifiers supported
             if ((currentByte & 0x2) == 0x2)
             {
-                firstSoftwareCapTableNode.AddChild("Record Identifier Supported", new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
+                firstSoftwareCapTableNode.AddChild(StringConstants.RecordIdSupportedNode, new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
             }
 
             //bit 1 : Record Numbers are supported
             if ((currentByte & 0x1) == 0x1)
             {
-                firstSoftwareCapTableNode.AddChild("Record Number Supported", new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
+                firstSoftwareCapTableNode.AddChild(StringConstants.RecordNbSupportedNode, new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 0);
             }
 
             //Consider the case when there's a second (s) (and a third (s)) table(s)
@@ -857,12 +857,12 @@ namespace DecoderISO7816_4
                     currentByte = histoBytes[indexByte];
                 }
 
-                var secondSoftwareCapTableNode = capabilityNode.AddChild(string.Format("{0} = {1:X2}", "Second software function table (data coding byte)", currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                var secondSoftwareCapTableNode = capabilityNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CardCapabilitiesSecondSoftTable, currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
                 //bit 8 : BER-TLV structure or/and tags
                 if (currentByte >> 7 == 1)
                 {
-                    secondSoftwareCapTableNode.AddChild("EFs of BER-TLV structure supported", 0);
+                    secondSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesSecondSoftBerSupported, 0);
                 }
 
                 //bit 7-6 : Behaviour of write functions
@@ -870,41 +870,41 @@ namespace DecoderISO7816_4
                 if (((currentByte & 0x60) >> 5) == 0)
                 {
                     //0  0 One-time write
-                    behaviourValue = "One-time write";
+                    behaviourValue = StringConstants.CardCapabilitiesSecondSoftOneTime;
                 }
                 else if (((currentByte & 0x60) >> 5) == 1)
                 {
                     //0  1 Proprietary
-                    behaviourValue = "Proprietary";
+                    behaviourValue = StringConstants.Proprietary;
                 }
                 else if (((currentByte & 0x60) >> 5) == 2)
                 {
                     //1  0 Write OR
-                    behaviourValue = "Write OR";
+                    behaviourValue = StringConstants.CardCapabilitiesSecondSoftWriteOr;
                 }
                 else
                 {
                     //1  1 Write AND
-                    behaviourValue = "Write AND";
+                    behaviourValue = StringConstants.CardCapabilitiesSecondSoftWriteAnd;
                 }
-                secondSoftwareCapTableNode.AddChild(string.Format("{0}:{1}", "Behaviour of write functions", behaviourValue));
+                secondSoftwareCapTableNode.AddChild(string.Format(StringConstants.ValueExplainationFormat, StringConstants.CardCapabilitiesSecondSoftBehaviourWrite, behaviourValue));
 
                 //bit 4-1 : Data unit size, as a power of two quartets
                 var b54321 = (byte)(currentByte & 0xF);
 
-                secondSoftwareCapTableNode.AddChild(string.Format("Data unit size = {0} quartets", Math.Pow(2, b54321).ToString(CultureInfo.InvariantCulture)));
+                secondSoftwareCapTableNode.AddChild(string.Format(StringConstants.DataUnitSizeQuartetFormat, Math.Pow(2, b54321).ToString(CultureInfo.InvariantCulture)));
 
                 //bit 5 : Support for value 'FF' as the first byte of a BER-TLV tag field
 
-                var tempStr = "Value 'FF' for the first byte of BER-TLV tag fields: ";
+                var tempStr = StringConstants.BerTlvFFValididty;
 
                 if ((currentByte & 0x10) == 0)
                 {
-                   tempStr += "Invalid (used for padding, default value)";
+                   tempStr += StringConstants.BerTlvFFInvalid;
                 }
                 else
                 {
-                   tempStr += "Valid (long private tags, constructed encoding)";
+                   tempStr += StringConstants.BerTlvFFValid;
                 }
 
                 secondSoftwareCapTableNode.AddChild(tempStr, 0);
@@ -920,38 +920,38 @@ namespace DecoderISO7816_4
                 {
                     currentByte = histoBytes[indexByte];
                 }
-                var thirdSoftwareCapTableNode = capabilityNode.AddChild(string.Format("{0} = {1:X2}", "Third software function table (command chaining, length fields and logical channels)", currentByte),
+                var thirdSoftwareCapTableNode = capabilityNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CardCapabilitiesThirdSoftTable, currentByte),
                                                                         new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
                 if (currentByte >> 7 == 1)
                 {
-                    thirdSoftwareCapTableNode.AddChild("Command chaining");
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftCommandChaining);
                 }
 
                 if (((currentByte >> 6) & 1) == 1)
                 {
-                    thirdSoftwareCapTableNode.AddChild("Extended Lc and Le fields");
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftExtendedLcLe);
                 }
 
                 if (((currentByte >> 5) & 1) == 1)
                 {
-                    thirdSoftwareCapTableNode.AddChild("Extended Length Information in EF.ATR/INFO");
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftExtendedLengthEfAtr);
                 }
 
                 //bit 5-4 : Logical Channel Info
                 if (((currentByte >> 4) & 1) == 1)
                 {
                     //1: Logical channel number assigned by the card
-                    thirdSoftwareCapTableNode.AddChild("Logical channel number assigned by the card");
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftChanNumAssignmentCard);
                 }
                 else if (((currentByte >> 3) & 1) == 1)
                 {
                     //1: Logical channel number assigned by the interface device
-                    thirdSoftwareCapTableNode.AddChild("Logical channel number assigned by the internal device");
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftChanNumAssignmentInternalDevice);
                 }
                 else
                 {
-                    thirdSoftwareCapTableNode.AddChild("No logical channel");
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftChanNumAssignmentNoChannel);
                 }
 
 
@@ -959,11 +959,11 @@ namespace DecoderISO7816_4
                 var nbLogicalChannel = currentByte & 0x7;
                 if (nbLogicalChannel == 0x7)
                 {
-                    thirdSoftwareCapTableNode.AddChild("Maximum number of logical channels: 8 or more", 0);
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftMaxNumberChannels + StringConstants.CardCapabilitiesThirdSoftMaxNumberChannels8, 0);
                 }
                 else
                 {
-                    thirdSoftwareCapTableNode.AddChild("Maximum number of logical channels: " + (nbLogicalChannel + 1), 0);
+                    thirdSoftwareCapTableNode.AddChild(StringConstants.CardCapabilitiesThirdSoftMaxNumberChannels + (nbLogicalChannel + 1), 0);
                 }
             }
 
@@ -973,7 +973,7 @@ namespace DecoderISO7816_4
 
         private int DecodePreIssuingData(byte currentByte, byte[] histoBytes, int indexByte, CEventNode categoryNode)
         {
-            var preIssuingIdNode = categoryNode.AddChild(string.Format("{0} = {1:X2}", "Pre-issuing data", currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT));
+            var preIssuingIdNode = categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.PreIssuingData, currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT));
             var len = Convert.ToInt32(currentByte & 0xF);
 
             var i = 0;
@@ -988,7 +988,7 @@ namespace DecoderISO7816_4
 
         private int DecodeCardIssuersData(byte currentByte, byte[] histoBytes, int indexByte, CEventNode categoryNode)
         {
-            var serialNumberNode = categoryNode.AddChild(string.Format("{0} = {1:X2}", "Card issuer's data", currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT));
+            var serialNumberNode = categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CardIssuerData, currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT));
             var len = Convert.ToInt32(currentByte & 0xF);
 
             var i = 0;
@@ -1005,7 +1005,7 @@ namespace DecoderISO7816_4
         {
             if (currentByte == 0x41)
             {
-                var nodeBelow = categoryNode.AddChild(string.Format("{0} = {1:X2} {2}{3}", "Initial access data", currentByte, "(Length = 1)", "Command to perform is READ BINARY"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                var nodeBelow = categoryNode.AddChild(string.Format(StringConstants.ValueByte2ExplainationsFormat, StringConstants.InitialAccessData, currentByte, StringConstants.Length1, StringConstants.CmdToPerformReadBinary), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
                 indexByte++;
 
@@ -1014,13 +1014,13 @@ namespace DecoderISO7816_4
                     currentByte = histoBytes[indexByte];
                 }
 
-                nodeBelow.AddChild(currentByte + @" " + (currentByte > 1 ? "bytes to read" : "byte to read"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                nodeBelow.AddChild(currentByte + @" " + (currentByte > 1 ? StringConstants.BytesToRead : StringConstants.ByteToRead), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
                 indexByte++;
             }
             else if (currentByte == 0x42)
             {
-                var nodeBelow = categoryNode.AddChild(string.Format("{0} = {1:X2} {2}", "Initial access data", currentByte, "(Length = 2)"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                var nodeBelow = categoryNode.AddChild(string.Format(StringConstants.ValueByteExplainationFormat, StringConstants.InitialAccessData, currentByte, StringConstants.Length2), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
                 indexByte++;
                 if (indexByte < histoBytes.Length)
@@ -1030,11 +1030,11 @@ namespace DecoderISO7816_4
 
                 if ((currentByte & 0x80) == 0x80)
                 {
-                    nodeBelow.AddChild(string.Format("{0} = {1:X2} {2}", "Transparent EF", currentByte, "Command to perform is READ BINARY"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                    nodeBelow.AddChild(string.Format(StringConstants.ValueByteExplainationFormat, StringConstants.TransparentEf, currentByte, StringConstants.CmdToPerformReadBinary), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                 }
                 else
                 {
-                    nodeBelow.AddChild(string.Format("{0} = {1:X2} {2}", "Record Oriented EF", currentByte, "Command to perform is READ RECORD(S)"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                    nodeBelow.AddChild(string.Format(StringConstants.ValueByteExplainationFormat, StringConstants.RecordOrientedEf, currentByte, StringConstants.CmdToPerformReadRecord), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
                 }
 
                 indexByte++;
@@ -1042,13 +1042,13 @@ namespace DecoderISO7816_4
                 {
                     currentByte = histoBytes[indexByte];
                 }
-                nodeBelow.AddChild(currentByte + @" " + (currentByte > 1 ? "bytes to read" : "byte to read"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                nodeBelow.AddChild(currentByte + @" " + (currentByte > 1 ? StringConstants.BytesToRead : StringConstants.ByteToRead), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
                 indexByte++;
             }
             else if (currentByte == 0x45)
             {
-                categoryNode.AddChild(string.Format("{0} = {1:X2} {2}", "Initial access data", currentByte, "(Length = 5)"), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
+                categoryNode.AddChild(string.Format(StringConstants.ValueByteExplainationFormat, StringConstants.InitialAccessData, currentByte, StringConstants.Length5), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT), 1);
 
                 indexByte += 6;
             }
@@ -1276,194 +1276,194 @@ namespace DecoderISO7816_4
             switch (insByte)
             {
                 case 0x04:
-                    _currentApduIns = "Deactivate File";
+                    _currentApduIns = StringConstants.DeactivateFile;
                     break;
                 case 0x06:
-                    _currentApduIns = "Deactivate Record";
+                    _currentApduIns = StringConstants.DeactivateRecord;
                     break;
                 case 0x08:
-                    _currentApduIns = "Activate Record";
+                    _currentApduIns = StringConstants.ActivateRecord;
                     break;
                 case 0x0C:
-                    _currentApduIns = "Erase Record(s)";
+                    _currentApduIns = StringConstants.EraseRecord;
                     break;
                 case 0x0E:
                 case 0x0F:
-                    _currentApduIns = "Erase Binary";
+                    _currentApduIns = StringConstants.EraseBinary;
                     break;
                 case 0x10:
-                    _currentApduIns = "Perform SCQL Operation";
+                    _currentApduIns = StringConstants.PerformScqlOperation;
                     break;
                 case 0x12:
-                    _currentApduIns = "Perform Transaction Operation";
+                    _currentApduIns = StringConstants.PerformTransactionOperation;
                     break;
                 case 0x14:
-                    _currentApduIns = "Perform User Operation";
+                    _currentApduIns = StringConstants.PerformUserOperation;
                     break;
                 case 0x20:
                 case 0x21:
-                    _currentApduIns = "Verify";
+                    _currentApduIns = StringConstants.Verify;
                     break;
                 case 0x22:
-                    _currentApduIns = "Manage Security Environment";
+                    _currentApduIns = StringConstants.ManageSecurityEnvironment;
                     break;
                 case 0x24:
                 case 0x25:
-                    _currentApduIns = "Change Reference Data";
+                    _currentApduIns = StringConstants.ChangeReferenceData;
                     break;
                 case 0x26:
-                    _currentApduIns = "Disable Verification Requirement";
+                    _currentApduIns = StringConstants.DisableVerificationRequirement;
                     break;
                 case 0x28:
-                    _currentApduIns = "Enable Verification Requirement";
+                    _currentApduIns = StringConstants.EnableVerificationRequirement;
                     break;
                 case 0x2A:
                 case 0x2B:
-                    _currentApduIns = "Perform Security Operation";
+                    _currentApduIns = StringConstants.PerformSecurityOperation;
                     break;
                 case 0x2E:
                 case 0x2F:
-                    _currentApduIns = "Perform Biometric Operation";
+                    _currentApduIns = StringConstants.PerformBiometricOperation;
                     break;
                 case 0x2C:
                 case 0x2D:
-                    _currentApduIns = "Reset Retry Counter";
+                    _currentApduIns = StringConstants.ResetRetryCounter;
                     break;
                 case 0x40:
                 case 0x41:
-                    _currentApduIns = "Application Management Request";
+                    _currentApduIns = StringConstants.ApplicationManagementRequest;
                     break;
                 case 0x44:
-                    _currentApduIns = "Activate File";
+                    _currentApduIns = StringConstants.ActivateFile;
                     break;
                 case 0x32:
                 case 0x33:
-                    _currentApduIns = "Compare";
+                    _currentApduIns = StringConstants.Compare;
                     break;
                 case 0x34:
                 case 0x35:
-                    _currentApduIns = "Get Attribute";
+                    _currentApduIns = StringConstants.GetAttribute;
                     break;
                 case 0x46:
                 case 0x47:
-                    _currentApduIns = "Generate Asymetric Key Pair";
+                    _currentApduIns = StringConstants.GenerateAsymetricKeyPair;
                     break;
                 case 0x70:
-                    _currentApduIns = "Manage Channel";
+                    _currentApduIns = StringConstants.ManageChannel;
                     break;
                 case 0x82:
-                    _currentApduIns = "External (/Mutual) Authenticate";
+                    _currentApduIns = StringConstants.ExternalMutualAuthenticate;
                     break;
                 case 0x84:
-                    _currentApduIns = "Get Challenge";
+                    _currentApduIns = StringConstants.GetChallenge;
                     break;
                 case 0x86:
                 case 0x87:
-                    _currentApduIns = "General Authenticate";
+                    _currentApduIns = StringConstants.GeneralAuthenticate;
                     break;
                 case 0x88:
-                    _currentApduIns = "Internal Authenticate";
+                    _currentApduIns = StringConstants.InternalAuthenticate;
                     break;
                 case 0xA0:
                 case 0xA1:
-                    _currentApduIns = "Search Binary";
+                    _currentApduIns = StringConstants.SearchBinary;
                     break;
                 case 0xA2:
-                    _currentApduIns = "Search Record";
+                    _currentApduIns = StringConstants.SearchRecord;
                     break;
                 case 0xA4:
-                    _currentApduIns = "Select File";
+                    _currentApduIns = StringConstants.SelectFile;
                     break;
                 case 0xA5:
-                    _currentApduIns = "Select Data";
+                    _currentApduIns = StringConstants.SelectData;
                     break;
                 case 0xB0:
                 case 0xB1:
-                    _currentApduIns = "Read Binary";
+                    _currentApduIns = StringConstants.ReadBinary;
                     break;
                 case 0xB2:
                 case 0xB3:
-                    _currentApduIns = "Read Record(s)";
+                    _currentApduIns = StringConstants.ReadRecord;
                     break;
                 case 0xC0:
-                    _currentApduIns = "Get Response";
+                    _currentApduIns = StringConstants.GetResponse;
                     break;
                 case 0xC2:
                 case 0xC3:
-                    _currentApduIns = "Envelope";
+                    _currentApduIns = StringConstants.Envelope;
                     break;
                 case 0xCA:
                 case 0xCB:
-                    _currentApduIns = "Get Data";
+                    _currentApduIns = StringConstants.GetData;
                     break;
                 case 0xCC:
                 case 0xCD:
-                    _currentApduIns = "Get Next Data";
+                    _currentApduIns = StringConstants.GetNextData;
                     break;
                 case 0xCF:
-                    _currentApduIns = "Manage Data";
+                    _currentApduIns = StringConstants.ManageData;
                     break;
                 case 0xD0:
                 case 0xD1:
-                    _currentApduIns = "Write Binary";
+                    _currentApduIns = StringConstants.WriteBinary;
                     break;
                 case 0xD2:
-                    _currentApduIns = "Write Record";
+                    _currentApduIns = StringConstants.WriteRecord;
                     break;
                 case 0xD6:
                 case 0xD7:
-                    _currentApduIns = "Update Binary";
+                    _currentApduIns = StringConstants.UpdateBinary;
                     break;
                 case 0xD8:
                 case 0xD9:
-                    _currentApduIns = "Put Next Data";
+                    _currentApduIns = StringConstants.PutNextData;
                     break;
                 case 0xDA:
                 case 0xDB:
-                    _currentApduIns = "Put Data";
+                    _currentApduIns = StringConstants.PutData;
                     break;
                 case 0xDE:
                 case 0xDF:
-                    _currentApduIns = "Update Data";
+                    _currentApduIns = StringConstants.UpdateData;
                     break;
                 case 0xDC:
                 case 0xDD:
-                    _currentApduIns = "Update Record";
+                    _currentApduIns = StringConstants.UpdateRecord;
                     break;
                 case 0xE0:
-                    _currentApduIns = "Create File";
+                    _currentApduIns = StringConstants.CreateFile;
                     break;
                 case 0xE2:
-                    _currentApduIns = "Append Record";
+                    _currentApduIns = StringConstants.AppendRecord;
                     break;
                 case 0xE4:
-                    _currentApduIns = "Delete File";
+                    _currentApduIns = StringConstants.DeleteFile;
                     break;
                 case 0xE6:
-                    _currentApduIns = "Terminate DF";
+                    _currentApduIns = StringConstants.TerminateDf;
                     break;
                 case 0xE8:
-                    _currentApduIns = "Terminate EF";
+                    _currentApduIns = StringConstants.TerminateEf;
                     break;
                 case 0xEA:
                 case 0xEB:
-                    _currentApduIns = "Load Application";
+                    _currentApduIns = StringConstants.LoadApplication;
                     break;
                 case 0xEC:
                 case 0xED:
-                    _currentApduIns = "Remove Application";
+                    _currentApduIns = StringConstants.RemoveApplication;
                     break;
                 case 0xFE:
-                    _currentApduIns = "Terminate Card Usage";
+                    _currentApduIns = StringConstants.TerminateCardUsage;
                     break;
                 default:
                     if (_currentInsIsIndustryCommand) //Described by ISO 7816-4 in par. 5.1.2
                     {
-                        _currentApduIns = "RFU";
+                        _currentApduIns = StringConstants.Rfu;
                     }
                     else
                     {
-                        _currentApduIns = "Proprietary Command";
+                        _currentApduIns = StringConstants.ProprietaryCommand;
                     }
                     break;
             }
@@ -1538,7 +1538,7 @@ namespace DecoderISO7816_4
                     }
                     else
                     {
-                        p1Value = "RFU";
+                        p1Value = StringConstants.Rfu;
                     }
 
                     if ((p1 & 0x13) == 0x10)
@@ -1609,7 +1609,7 @@ namespace DecoderISO7816_4
                     }
                     else
                     {
-                        p2RDFReqStr += "RFU";
+                        p2RDFReqStr += StringConstants.Rfu;
                     }
 
                     p1Node.AddChild(p1Value, 0);
@@ -1635,7 +1635,7 @@ namespace DecoderISO7816_4
                     }
                     else
                     {
-                        p1Value = "RFU";
+                        p1Value = StringConstants.Rfu;
                     }
 
                     p1Node.AddChild(p1Value, 0);
@@ -1664,7 +1664,7 @@ namespace DecoderISO7816_4
                         }
                         else
                         {
-                            p1Value = "RFU";
+                            p1Value = StringConstants.Rfu;
                         }
                     }
                     else
@@ -1701,7 +1701,7 @@ namespace DecoderISO7816_4
 
                     if (p1 == 0xFF)
                     {
-                        p1Value = "RFU";
+                        p1Value = StringConstants.Rfu;
                     }
                     else if (p1 != 0)
                     {
@@ -1714,7 +1714,7 @@ namespace DecoderISO7816_4
                     }
                     else if ((p2 & 0xF8) == 0xF8)
                     {
-                        efValue = "RFU";
+                        efValue = StringConstants.Rfu;
                     }
                     else
                     {
@@ -1767,7 +1767,7 @@ namespace DecoderISO7816_4
                                     p2Value += "Read all records from the last up to P1";
                                     break;
                                 default:
-                                    p2Value += "RFU";
+                                    p2Value += StringConstants.Rfu;
                                     break;
                             }
 
@@ -1797,7 +1797,7 @@ namespace DecoderISO7816_4
                                     p2Value = "Previous Record";
                                     break;
                                 default:
-                                    p2Value = "RFU";
+                                    p2Value = StringConstants.Rfu;
                                     break;
                             }
 
@@ -1830,7 +1830,7 @@ namespace DecoderISO7816_4
                                         p2Value = "Previous Record";
                                         break;
                                     default:
-                                        p2Value = "RFU";
+                                        p2Value = StringConstants.Rfu;
                                         break;
                                 }
                             }
@@ -1851,7 +1851,7 @@ namespace DecoderISO7816_4
                                         p2Value = "Logical XOR";
                                         break;
                                     default:
-                                        p2Value = "RFU";
+                                        p2Value = StringConstants.Rfu;
                                         break;
                                 }
                             }
@@ -1862,7 +1862,7 @@ namespace DecoderISO7816_4
 
                             if ((p2 & 0x7) != 0)
                             {
-                                p2Value = "RFU";
+                                p2Value = StringConstants.Rfu;
                             }
 
                             break;
@@ -1910,7 +1910,7 @@ namespace DecoderISO7816_4
                             }
                             else
                             {
-                                p2Value += "RFU";
+                                p2Value += StringConstants.Rfu;
                             }
                             break;
                         case 0x0C:
@@ -1924,7 +1924,7 @@ namespace DecoderISO7816_4
                                     p2Value += "Erase all records from p1 up to the last";
                                     break;
                                 default:
-                                    p2Value += "RFU";
+                                    p2Value += StringConstants.Rfu;
                                     break;
                             }
                             break;
@@ -1936,7 +1936,7 @@ namespace DecoderISO7816_4
                             }
                             else
                             {
-                                p2Value += "RFU";
+                                p2Value += StringConstants.Rfu;
                             }
                             break;
                     }
@@ -1973,12 +1973,12 @@ namespace DecoderISO7816_4
                     }
                     else
                     {
-                        p1Value = "RFU";
+                        p1Value = StringConstants.Rfu;
                     }
 
                     if ((p2 & 0xF8) != 0)
                     {
-                        p2Value = "RFU";
+                        p2Value = StringConstants.Rfu;
                     }
                     else if ((p2 & 0x1) == 0x1)
                     {
@@ -2028,7 +2028,7 @@ namespace DecoderISO7816_4
                     }
                     else if (p1 == 1)
                     {
-                        p1Value = "Proprietary";
+                        p1Value = StringConstants.Proprietary;
                     }
                     else if (p1 == 2)
                     {
@@ -2077,7 +2077,7 @@ namespace DecoderISO7816_4
                         p1Value = "COMPARE DATA";
                     } else
                     {
-                        p1Value = "RFU";
+                        p1Value = StringConstants.Rfu;
                     }
                     if (p2 == 0)
                     {
@@ -2129,7 +2129,7 @@ namespace DecoderISO7816_4
                         p1Value = "Select one generation below the DO which nests the constructed DO setting the current template";
                     } else
                     {
-                        p1Value = "RFU";
+                        p1Value = StringConstants.Rfu;
                     }
 
                     p2Value = "Data life cycle: ";
@@ -2137,13 +2137,13 @@ namespace DecoderISO7816_4
                     switch (p2)
                     {
                         case 0:
-                            p2Value += "No information given";
+                            p2Value += StringConstants.NoInformationGiven;
                             break;
                         case 1:
-                            p2Value += "Creation state";
+                            p2Value += StringConstants.LifeStatusCreationState;
                             break;
                         case 3:
-                            p2Value += "Initialisation state";
+                            p2Value += StringConstants.LifeStatusInitState;
                             break;
                         default:
                             if ((p2 & 0x5) == 0x5)
@@ -2157,7 +2157,7 @@ namespace DecoderISO7816_4
                                 p2Value = "Proprietarty";
                             } else
                             {
-                                p2Value = "RFU";
+                                p2Value = StringConstants.Rfu;
                             }
                             break;
                     }
@@ -2196,7 +2196,7 @@ namespace DecoderISO7816_4
                             }
                             else
                             {
-                                p1Value = "RFU";
+                                p1Value = StringConstants.Rfu;
                             }
                             noInfo = false;
                             break;
@@ -2204,14 +2204,14 @@ namespace DecoderISO7816_4
                         case 0x25:
                             if (p1 != 0 && p1 != 1)
                             {
-                                p1Value = "RFU";
+                                p1Value = StringConstants.Rfu;
                             }
                             noInfo = false;
                             break;
                         case 0x28:
                             if (p1 != 0 && p1 != 1)
                             {
-                                p1Value = "RFU";
+                                p1Value = StringConstants.Rfu;
                             }
                             noInfo = false;
                             break;
@@ -2222,7 +2222,7 @@ namespace DecoderISO7816_4
                             }
                             else if (p1 != 0 && p1 != 1)
                             {
-                                p1Value = "RFU";
+                                p1Value = StringConstants.Rfu;
                             }
 
                             noInfo = false;
@@ -2231,7 +2231,7 @@ namespace DecoderISO7816_4
                         case 0x2D:
                             if (p1 > 3)
                             {
-                                p1Value = "RFU";
+                                p1Value = StringConstants.Rfu;
                             }
 
                             noInfo = false;
@@ -2239,7 +2239,7 @@ namespace DecoderISO7816_4
                         case 0x84:
                             if (p2 != 0)
                             {
-                                p2Value = "RFU";
+                                p2Value = StringConstants.Rfu;
                             }
 
                             globalSpecReferenceData = false;
@@ -2253,7 +2253,7 @@ namespace DecoderISO7816_4
                             {
                                 if (!string.IsNullOrEmpty(p1Value))
                                 {
-                                    p1Value = p1Value + @", ";
+                                    p1Value = p1Value + StringConstants.CommaAndSpace;
                                 }
 
                                 p1Value = p1Value + "Secure messaging in response data field";
@@ -2262,7 +2262,7 @@ namespace DecoderISO7816_4
                             {
                                 if (!string.IsNullOrEmpty(p1Value))
                                 {
-                                    p1Value = p1Value + @", ";
+                                    p1Value = p1Value + StringConstants.CommaAndSpace;
                                 }
 
                                 p1Value = p1Value + "Computation, decipherment, internal authentication and key agreement";
@@ -2271,7 +2271,7 @@ namespace DecoderISO7816_4
                             {
                                 if (!string.IsNullOrEmpty(p1Value))
                                 {
-                                    p1Value = p1Value + @", ";
+                                    p1Value = p1Value + StringConstants.CommaAndSpace;
                                 }
 
                                 p1Value = p1Value + "Verification, encipherment, external authentication and key agreement";
@@ -2296,7 +2296,7 @@ namespace DecoderISO7816_4
                                 functionValue += "RESET";
                                 if (p2 != 0)
                                 {
-                                    p2Value = "RFU";
+                                    p2Value = StringConstants.Rfu;
                                 }
                             } else if (p1 == 0xF4)
                             {
@@ -2311,11 +2311,11 @@ namespace DecoderISO7816_4
                                 functionValue += "GET SE";
                                 if (p2 != 0)
                                 {
-                                    p2Value = "RFU";
+                                    p2Value = StringConstants.Rfu;
                                 }
                             } else
                             {
-                                functionValue += "RFU";
+                                functionValue += StringConstants.Rfu;
                             }
 
                             if (p2 == 0xA4)
@@ -2345,7 +2345,7 @@ namespace DecoderISO7816_4
                     {
                         if (p2 == 0)
                         {
-                            p2Value = "No information given";
+                            p2Value = StringConstants.NoInformationGiven;
                         }
                         else
                         {
@@ -2358,7 +2358,7 @@ namespace DecoderISO7816_4
                                 p2Value = "Specific reference data (e.g. DF specific password or key): ";
                             }
 
-                            p2Value += (p2 & 0x60) != 0 ? "RFU" : (p2 & 0x1F).ToString(CultureInfo.InvariantCulture);
+                            p2Value += (p2 & 0x60) != 0 ? StringConstants.Rfu : (p2 & 0x1F).ToString(CultureInfo.InvariantCulture);
                         }
                     }
 
@@ -2366,7 +2366,7 @@ namespace DecoderISO7816_4
                     {
                         if (p1 == 0)
                         {
-                            p1Value = "Algorithm to use: " + "No information given";
+                            p1Value = "Algorithm to use: " + StringConstants.NoInformationGiven;
                         }
                         else
                         {
@@ -2386,7 +2386,7 @@ namespace DecoderISO7816_4
                 case 0xC3: //any other values fot P1 and P2 describe here than just below ("0")
                     if (p1 != 0 || p2 != 0)
                     {
-                        p1Value = "RFU";
+                        p1Value = StringConstants.Rfu;
                         p1Node.AddChild(p1Value, 0);
                     }
                     break;
@@ -2410,11 +2410,11 @@ namespace DecoderISO7816_4
             {
                 _currentSwError = false;
 
-                swGlobalIndic = "Normal processing";
+                swGlobalIndic = StringConstants.NormalProcessing;
 
                 if (sw1 == 0x90 && sw2 == 0)
                 {
-                    swDetailsIndic = "No further qualification";
+                    swDetailsIndic = StringConstants.NoFurtherQualification;
                 }
                 if (sw1 == 0x61)
                 {
@@ -2423,58 +2423,58 @@ namespace DecoderISO7816_4
             }//Warning Processing
             else if (sw1 == 0x62 || sw1 == 0x63)
             {
-                swGlobalIndic = "Warning processing";
+                swGlobalIndic = StringConstants.WarningProcessing;
 
                 if (sw1 == 0x62)
                 {
-                    swDetailsIndic = "State of non-volatile memory is unchanged";
+                    swDetailsIndic = StringConstants.StateNonVolatileMemoryUnchanged;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "No information given";
+                        swDetailsIndic2 = StringConstants.NoInformationGiven;
                     }
                     if (sw2 >= 0x02 && sw2 <= 0x80)
                     {
-                        swDetailsIndic2 = "Triggering by the card";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedTrigCard;
                     }
                     if (sw2 == 0x81)
                     {
-                        swDetailsIndic2 = "Part of returned data may be corrupted";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedDataCorrupted;
                     }
                     if (sw2 == 0x82)
                     {
-                        swDetailsIndic2 = "End of file or record reached before reading Ne bytes";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedEof;
                     }
                     if (sw2 == 0x83)
                     {
-                        swDetailsIndic2 = "Selected file deactivated";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedFileDeactivated;
                     }
                     if (sw2 == 0x84)
                     {
-                        swDetailsIndic2 = "File control information not formatted";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedNotFormatted;
                     }
                     if (sw2 == 0x85)
                     {
-                        swDetailsIndic2 = "Selected file in terminated state";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedFileTerminated;
                     }
                     if (sw2 == 0x86)
                     {
-                        swDetailsIndic2 = "No input data available from a sensor of a card";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedNoDataAvailableSensor;
                     }
                     if (sw2 == 0x87)
                     {
-                        swDetailsIndic2 = "At least one of the referenced records is deactivated";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedRecordDeactivated;
                     }
                 }
                 else
                 {
-                    swDetailsIndic = "State of non-volatile memory has changed";
+                    swDetailsIndic = StringConstants.StateNonVolatileMemoryChanged;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "No information given";
+                        swDetailsIndic2 = StringConstants.NoInformationGiven;
                     }
                     if (sw2 == 0x81)
                     {
-                        swDetailsIndic2 = "File filled up by the last write";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryChangedFileLastWrite;
                     }
                     if ((sw2 & 0xF0) == 0xC0)
                     {
@@ -2484,213 +2484,213 @@ namespace DecoderISO7816_4
             }//Execution Error
             else if (sw1 == 0x64 || sw1 == 0x65 || sw1 == 0x66)
             {
-                swGlobalIndic = "Execution error";
+                swGlobalIndic = StringConstants.ExecutionError;
                 if (sw1 == 0x64)
                 {
-                    swDetailsIndic = "State of non-volatile memory is unchanged";
+                    swDetailsIndic = StringConstants.StateNonVolatileMemoryUnchanged;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "Execution error";
+                        swDetailsIndic2 = StringConstants.ExecutionError;
                     }
                     if (sw2 == 0x01)
                     {
-                        swDetailsIndic2 = "Immediate response required by the card";
+                        swDetailsIndic2 = StringConstants.ExecutionErrorImmediateResponseRequired;
                     }
                     if (sw2 >= 0x002 && sw2 <= 0x80)
                     {
-                        swDetailsIndic2 = "Triggering by the card";
+                        swDetailsIndic2 = StringConstants.StateNonVolatileMemoryUnchangedTrigCard;
                     }
                     if (sw2 == 0x81)
                     {
-                        swDetailsIndic2 = "Logical-channel shared access denied";
+                        swDetailsIndic2 = StringConstants.ExecutionErrorSharedAccessDenied;
                     }
                     if (sw2 == 0x82)
                     {
-                        swDetailsIndic2 = "Logical-channel opening denied";
+                        swDetailsIndic2 = StringConstants.ExecutionErrorOpeningDenied;
                     }
                 }
                 else if (sw1 == 0x65)
                 {
-                    swDetailsIndic = "State of non-volatile memory has changed";
+                    swDetailsIndic = StringConstants.StateNonVolatileMemoryChanged;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "No information given";
+                        swDetailsIndic2 = StringConstants.NoInformationGiven;
                     }
                     if (sw2 == 0x81)
                     {
-                        swDetailsIndic2 = "Memory failure";
+                        swDetailsIndic2 = StringConstants.ExecutionErrorMemoryFailure;
                     }
                 }
                 else
                 {
-                    swDetailsIndic = "Security-related issues";
+                    swDetailsIndic = StringConstants.ExecutionErrorSecurityIssues;
                 }
             }//Checking error
             else if (sw1 >= 0x67 && sw1 <= 0x6F)
             {
-                swGlobalIndic = "Checking error";
+                swGlobalIndic = StringConstants.CheckingError;
                 if (sw1 == 0x67)
                 {
-                    swDetailsIndic = "Wrong length";
+                    swDetailsIndic = StringConstants.CheckingErrorWrongLength;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "No information given";
+                        swDetailsIndic2 = StringConstants.NoInformationGiven;
                     }
                     if (sw2 == 0x01)
                     {
-                        swDetailsIndic2 = "Command APDU format not compliant with this standard";
+                        swDetailsIndic2 = StringConstants.CheckingErrorApduFormatNotCompliant;
                     }
                     if (sw2 == 0x02)
                     {
-                        swDetailsIndic2 = "The value of Lc is not the one expected";
+                        swDetailsIndic2 = StringConstants.CheckingErrorWrongLc;
                     }
                 }
                 else if (sw1 == 0x68)
                 {
-                    swDetailsIndic = "Functions in CLA not supported";
+                    swDetailsIndic = StringConstants.CheckingErrorFunctionsInClaNotSupported;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "No information given";
+                        swDetailsIndic2 = StringConstants.NoInformationGiven;
                     }
                     if (sw2 == 0x81)
                     {
-                        swDetailsIndic2 = "Logical channel not supported";
+                        swDetailsIndic2 = StringConstants.CheckingErrorChannelNotSupported;
                     }
                     if (sw2 == 0x82)
                     {
-                        swDetailsIndic2 = "Secure messaging not supported";
+                        swDetailsIndic2 = StringConstants.CheckingErrorSecureMessagingNotSupported;
                     }
                     if (sw2 == 0x83)
                     {
-                        swDetailsIndic2 = "Last command of the chain expected";
+                        swDetailsIndic2 = StringConstants.CheckingErrorLastCommandChainExpected;
                     }
                     if (sw2 == 0x84)
                     {
-                        swDetailsIndic2 = "Command chaining not supported";
+                        swDetailsIndic2 = StringConstants.CheckingErrorCommandChainingNotSupported;
                     }
                 }
                 else if (sw1 == 0x69)
                 {
-                    swDetailsIndic = "Command not allowed";
+                    swDetailsIndic = StringConstants.CheckingErrorCommandNotAllowed;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "No information given";
+                        swDetailsIndic2 = StringConstants.NoInformationGiven;
                     }
                     if (sw2 == 0x81)
                     {
-                        swDetailsIndic2 = "Command incompatible with file structure";
+                        swDetailsIndic2 = StringConstants.CheckingErrorCommandIncompatibleFileStructure;
                     }
                     if (sw2 == 0x82)
                     {
-                        swDetailsIndic2 = "Security status not satisfied";
+                        swDetailsIndic2 = StringConstants.CheckingErrorSecurityStatusNotSatisfied;
                     }
                     if (sw2 == 0x83)
                     {
-                        swDetailsIndic2 = "Authentication method blocked";
+                        swDetailsIndic2 = StringConstants.CheckingErrorAuthenticationMethodBlocked;
                     }
                     if (sw2 == 0x84)
                     {
-                        swDetailsIndic2 = "Reference data not usable";
+                        swDetailsIndic2 = StringConstants.CheckingErrorReferenceDataNotUsable;
                     }
                     if (sw2 == 0x85)
                     {
-                        swDetailsIndic2 = "Conditions of use not satisfied";
+                        swDetailsIndic2 = StringConstants.CheckingErrorConditionsUseNotSatisfied;
                     }
                     if (sw2 == 0x86)
                     {
-                        swDetailsIndic2 = "Command not allowed (no current EF)";
+                        swDetailsIndic2 = StringConstants.CheckingErrorCommandNotAllowedNoCurrentEf;
                     }
                     if (sw2 == 0x87)
                     {
-                        swDetailsIndic2 = "Expected secure messaging DOs missing";
+                        swDetailsIndic2 = StringConstants.CheckingErrorSecureMessagingDosMissing;
                     }
                     if (sw2 == 0x88)
                     {
-                        swDetailsIndic2 = "Incorrect secure messaging DOs";
+                        swDetailsIndic2 = StringConstants.CheckingErrorSecureMessagingDosIncorrect;
                     }
                 }
                 else if (sw1 == 0x6A)
                 {
-                    swDetailsIndic = "Wrong parameters P1-P2";
+                    swDetailsIndic = StringConstants.CheckingErrorWrongP1P2;
                     if (sw2 == 0)
                     {
-                        swDetailsIndic2 = "No information given";
+                        swDetailsIndic2 = StringConstants.NoInformationGiven;
                     }
                     if (sw2 == 0x80)
                     {
-                        swDetailsIndic2 = "Incorrect parameter in the command data field";
+                        swDetailsIndic2 = StringConstants.CheckingErrorIncorrectParameterInData;
                     }
                     if (sw2 == 0x81)
                     {
-                        swDetailsIndic2 = "Function not supported";
+                        swDetailsIndic2 = StringConstants.CheckingErrorFunctionNotSupported;
                     }
                     if (sw2 == 0x82)
                     {
-                        swDetailsIndic2 = "File or application not found";
+                        swDetailsIndic2 = StringConstants.CheckingErrorFileNotFound;
                     }
                     if (sw2 == 0x83)
                     {
-                        swDetailsIndic2 = "Record not found";
+                        swDetailsIndic2 = StringConstants.CheckingErrorRecordNotFound;
                     }
                     if (sw2 == 0x84)
                     {
-                        swDetailsIndic2 = "Not enough memory space in the file";
+                        swDetailsIndic2 = StringConstants.CheckingErrorNotEnoughMemory;
                     }
                     if (sw2 == 0x85)
                     {
-                        swDetailsIndic2 = "Nc inconsistent with parameters P1-P2";
+                        swDetailsIndic2 = StringConstants.CheckingErrorNcInconsistentWithP1P2;
                     }
                     if (sw2 == 0x86)
                     {
-                        swDetailsIndic2 = "Incorrect parameters P1-P2";
+                        swDetailsIndic2 = StringConstants.CheckingErrorIncorrectP1P2;
                     }
                     if (sw2 == 0x87)
                     {
-                        swDetailsIndic2 = "Nc inconsistent with parameters P1-P2";
+                        swDetailsIndic2 = StringConstants.CheckingErrorNcInconsistentWithP1P2;
                     }
                     if (sw2 == 0x88)
                     {
-                        swDetailsIndic2 = "Referenced data or reference data not found (depending of the command)";
+                        swDetailsIndic2 = StringConstants.CheckingErrorDataNotFound;
                     }
                     if (sw2 == 0x89)
                     {
-                        swDetailsIndic2 = "File already exists";
+                        swDetailsIndic2 = StringConstants.CheckingErrorFileExists;
                     }
                     if (sw2 == 0x8A)
                     {
-                        swDetailsIndic2 = "DF name already exists";
+                        swDetailsIndic2 = StringConstants.CheckingErrorDfNameExists;
                     }
                 }
                 else if (sw1 == 0x6B)
                 {
-                    swDetailsIndic = "Wrong parameters P1-P2";
+                    swDetailsIndic = StringConstants.CheckingErrorWrongP1P2;
                 }
                 else if (sw1 == 0x6C)
                 {
-                    swDetailsIndic = "Wrong Le field; SW2 encodes the exact number of available data bytes";
+                    swDetailsIndic = StringConstants.CheckingErrorWrongLe;
                 }
                 else if (sw1 == 0x6D)
                 {
-                    swDetailsIndic = "Instruction code not supported or invalid";
+                    swDetailsIndic = StringConstants.CheckingErrorInsNotSupported;
                 }
                 else if (sw1 == 0x6E)
                 {
-                    swDetailsIndic = "Class not supported";
+                    swDetailsIndic = StringConstants.CheckingErrorClaNotSupported;
                 }
                 else if (sw1 == 0x6F)
                 {
-                    swDetailsIndic = "No precise diagnostic";
+                    swDetailsIndic = StringConstants.CheckingErrorNoPreciseDiagnostic;
                 }
             }
             else
             {
                 //Unknown SW1 and SW2 codes
-                swGlobalIndic = "Unknown Status Word";
+                swGlobalIndic = StringConstants.CheckingErrorUnknown;
             }
 
             var statusNode =
                     apduNode.AddChild(
-                        string.Format("Status Word = {0:X2} {1:X2}: {2}",
+                        string.Format(StringConstants.StatusWordDetailFormat,
                         sw1,
                         sw2,
                         swGlobalIndic),
@@ -2778,7 +2778,7 @@ namespace DecoderISO7816_4
             if (apduLengthError && (_currentApduEvent.IsCard() && !_currentSwError || !_currentApduEvent.IsCard()))
             {
                 _currentApduEvent.Status = EErrorCode.IN_7816_4_APDU_DATA_LENGTH_ERROR;
-                _currentApduEvent.ValueNode.Value = _currentApduEvent.ValueNode.Value + " - Error: " + CErrorLabel.GetErrorName(_currentApduEvent.Status);
+                _currentApduEvent.ValueNode.Value = _currentApduEvent.ValueNode.Value + StringConstants.DataError + CErrorLabel.GetErrorName(_currentApduEvent.Status);
             }
 
             if (_dataNode != null)

@@ -44,8 +44,8 @@ namespace DecoderISO7816_4
         public const string CardCapabilitiesFirstSoftImplicitSelection = "Implicit DF Selection";
         public const string CommaAndSpace = ", ";
         public const string ShortEfSupportedNode = "Short EF identifier Supported";
-        public const string RecordIdSupportedNode = "Record Number Supported";
-        public const string RecordNbSupportedNode = "Record Identifier Supported";
+        public const string RecordNbSupportedNode = "Record Number Supported";
+        public const string RecordIdSupportedNode = "Record Identifier Supported";
         public const string CardCapabilitiesSecondSoftTable = "Second software function table (data coding byte)";
         public const string CardCapabilitiesSecondSoftBerSupported = "EFs of BER-TLV structure supported";
         public const string CardCapabilitiesSecondSoftBehaviourWrite = "Behaviour of write functions";
