@@ -456,7 +456,7 @@ namespace DecoderISO7816_4
                             switch (indexByte)
                             {
                                 case 1:
-                                    lcValue = Convert.ToUInt16(lcBytesTab[lcIndex][0]);
+                                    lcValue = lcBytesTab[lcIndex][0];
                                     break;
                                 default:
                                     lcValue = BitConverter.ToUInt16(new[]
@@ -500,7 +500,7 @@ namespace DecoderISO7816_4
                 switch (indexByte)
                 {
                     case 1:
-                        lcValue = Convert.ToInt16(lcBytesTab[lcIndex][0]);
+                        lcValue = lcBytesTab[lcIndex][0];
                         if (lcValue == 0)
                         {
                             lcValue = 256;
@@ -974,7 +974,7 @@ namespace DecoderISO7816_4
         private int DecodePreIssuingData(byte currentByte, byte[] histoBytes, int indexByte, CEventNode categoryNode)
         {
             var preIssuingIdNode = categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.PreIssuingData, currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT));
-            var len = Convert.ToInt32(currentByte & 0xF);
+            var len = currentByte & 0xF;
 
             var i = 0;
             for (indexByte++; i < len && indexByte < histoBytes.Length; indexByte++, i++)
@@ -989,7 +989,7 @@ namespace DecoderISO7816_4
         private int DecodeCardIssuersData(byte currentByte, byte[] histoBytes, int indexByte, CEventNode categoryNode)
         {
             var serialNumberNode = categoryNode.AddChild(string.Format(StringConstants.ValueByteFormat, StringConstants.CardIssuerData, currentByte), new CEventNodeType(CEventNodeType.EEventNodeTypeBase.COMMENT));
-            var len = Convert.ToInt32(currentByte & 0xF);
+            var len = currentByte & 0xF;
 
             var i = 0;
             for (indexByte++; i < len && indexByte < histoBytes.Length; indexByte++, i++)
@@ -1180,7 +1180,7 @@ namespace DecoderISO7816_4
                 {
                     apduNode.AddChild((classByte & 0x20) == 0 ? "No secure messaging or no indication" : "Secure messaging, command header not processed", new CNode7816Type(CNode7816Type.EEventNodeType7816.CLA_FIELD), 0);
 
-                    var logChannelNb = Convert.ToInt32(4 + (classByte & 0xF));
+                    var logChannelNb = 4 + (classByte & 0xF);
                     apduNode.AddChild(@"Logical channel number: " + logChannelNb, new CNode7816Type(CNode7816Type.EEventNodeType7816.CLA_FIELD), 0);
                 }
 
@@ -1217,7 +1217,7 @@ namespace DecoderISO7816_4
                     }
                 }
 
-                var logicalChanelNb = Convert.ToInt32(classByte & 3);
+                var logicalChanelNb = classByte & 3;
                 apduNode.AddChild(@"Logical channel number: " + logicalChanelNb, new CNode7816Type(CNode7816Type.EEventNodeType7816.CLA_FIELD), 0);
             }
 
@@ -2865,8 +2865,7 @@ namespace DecoderISO7816_4
 
         public override List<string> GetReaderFrames()
         {
-            var result = C7816_4Type.GetReader7816_4TypeLabel();
-            return result;
+            return C7816_4Type.GetReader7816_4TypeLabel();
         }
 
         public override List<string> GetCardFrames()

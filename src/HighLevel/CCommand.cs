@@ -27,7 +27,7 @@ namespace DecoderISO7816_4.HighLevel
 			{
 				var evt = (CEvent)o;
 
-				return ((CEvent)evt).IsCard() == false && this.IsMatchingCommand(C7816_4Command.GetCommandFromEvent(evt));
+				return evt.IsCard() == false && this.IsMatchingCommand(C7816_4Command.GetCommandFromEvent(evt));
 			}
 			catch
 			{ }

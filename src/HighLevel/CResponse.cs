@@ -26,7 +26,7 @@ namespace DecoderISO7816_4.HighLevel
 			{
 				var evt = (CEvent)o;
 
-				return ((CEvent)evt).IsCard();
+				return evt.IsCard();
 			}
 			catch
 			{ }

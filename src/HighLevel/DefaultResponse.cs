@@ -16,12 +16,10 @@ namespace DecoderISO7816_4.HighLevel
 
 		protected override List<CDecodableObject> GetPossibleDecodableObjects()
 		{
-			var cmd = new List<CDecodableObject>
+			return new List<CDecodableObject>
 			{
 				new CSimpleDataObject(Context)
 			};
-
-			return cmd;
 		}
 
 		protected override CDecodableObject GetConcreteInstance()
