@@ -11,15 +11,15 @@ namespace DecoderISO7816_4
 		{
 			bool is7816_4Type = true;
 
-			var evenType = eventBase.ValueNode.Value;
+			var eventType = eventBase.ValueNode.Value;
 
-			if (evenType.StartsWith(C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.COMMAND_APDU)))
-				evenType = C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.COMMAND_APDU);
-			else if (evenType.StartsWith(C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.RESPONSE_APDU)))
-				evenType = C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.RESPONSE_APDU);
+			if (eventType.StartsWith(C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.COMMAND_APDU)))
+				eventType = C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.COMMAND_APDU);
+			else if (eventType.StartsWith(C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.RESPONSE_APDU)))
+				eventType = C7816_4Type.Get7816_4TypeLabel(C7816_4Type.E7816_4Type.RESPONSE_APDU);
 
 			//Take in account the ThreeLayer filters
-			if (Options.FrameFilter.ContainsKey(evenType) && Options.FrameFilter[evenType] == false)
+			if (Options.FrameFilter.ContainsKey(eventType) && Options.FrameFilter[eventType] == false)
 				is7816_4Type = false;
 
 			return is7816_4Type;

@@ -214,12 +214,12 @@ namespace DecoderISO7816_4.HighLevel
 			return retVal;
 		}
 
-		public static string DecodeChar(byte[] encodedUri)
+		public static string DecodeChar(byte[] encodedText)
 		{
-			var decodedUri = new char[encodedUri.Length];
+			var decodedChars = new char[encodedText.Length];
 			var nbChars = System.Text.Encoding.UTF8.GetDecoder()
-				.GetChars(encodedUri, 0, encodedUri.Length, decodedUri, 0);
-			return new string(decodedUri, 0, nbChars);
+				.GetChars(encodedText, 0, encodedText.Length, decodedChars, 0);
+			return new string(decodedChars, 0, nbChars);
 		}
 	}
 }

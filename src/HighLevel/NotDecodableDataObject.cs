@@ -8,7 +8,7 @@ namespace DecoderISO7816_4.HighLevel
 		public NotDecodableDataObject() : this(null, null, null, null)
 		{}
 
-		public NotDecodableDataObject(CHLDecoder context, byte[] bytes, string description, string contentType) : base(context, bytes, description, contentType)
+		public NotDecodableDataObject(CHLDecoder context, byte[] tag, string description, string contentType) : base(context, tag, description, contentType)
 		{}
 
 		protected override void Trace(CEventNode evtNode)
